@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Serenity.Launcher.Views;
+
+public partial class StartupView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; this view has no code-behind logic.
+    /// </summary>
+    public StartupView() => InitializeComponent();
+}
