@@ -122,7 +122,7 @@ public sealed partial class LicensesViewModel : ObservableObject
         bool confirmed = await _dialogs.ShowAsync(new DialogRequest(
             Title: $"Activate {row.License.PlanLabel} now?",
             Message: $"Your {row.License.PlanLabel} of {row.License.ProductName} starts as soon as you activate it.",
-            PrimaryLabel: "Activate")
+            ConfirmText: "Activate")
         { Icon = "Icon.Licenses" });
         if (!confirmed)
         {
@@ -143,7 +143,7 @@ public sealed partial class LicensesViewModel : ObservableObject
             Title: "Reset PC lock?",
             Message: "Your account unlocks and locks again to the next PC you launch from, " +
                      "for all your licenses. You can do this once every 7 days.",
-            PrimaryLabel: "Reset PC lock")
+            ConfirmText: "Reset PC lock")
         { Icon = "Icon.Refresh" });
         if (!confirmed)
         {

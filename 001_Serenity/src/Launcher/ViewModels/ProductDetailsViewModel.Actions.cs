@@ -90,7 +90,7 @@ public sealed partial class ProductDetailsViewModel
             $"Activate {License.PlanLabel} now?",
             $"Your {License.PlanLabel} of {License.ProductName} starts as soon as you activate it.",
             "Activate", "Cancel",
-            DangerousAccept: false, Tone: DialogTone.Neutral, Icon: "Icon.Licenses"));
+            Destructive: false, Tone: DialogTone.Neutral, Icon: "Icon.Licenses"));
         if (!confirmed) return;
 
         var result = await _licenses.ActivateOwnedAsync(License.Id, ct);
@@ -108,7 +108,7 @@ public sealed partial class ProductDetailsViewModel
             "Reset PC lock?",
             "Your account unlocks and locks again to the next PC you launch from, for all your licenses. You can do this once every 7 days.",
             "Reset PC lock", "Cancel",
-            DangerousAccept: false, Tone: DialogTone.Neutral, Icon: "Icon.Refresh"));
+            Destructive: false, Tone: DialogTone.Neutral, Icon: "Icon.Refresh"));
         if (!confirmed) return;
 
         await ResetPcCoreAsync(ct);

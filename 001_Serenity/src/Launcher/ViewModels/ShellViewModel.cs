@@ -122,9 +122,9 @@ public sealed partial class ShellViewModel : ObservableObject, INavigator
         bool confirmed = await _dialogs.ShowAsync(new DialogRequest(
             Title: "Sign out?",
             Message: "You'll need your email or username and password to sign back in. Your licenses stay on your account.",
-            PrimaryLabel: "Sign out",
-            SecondaryLabel: "Cancel",
-            IsPrimaryDestructive: true,
+            ConfirmText: "Sign out",
+            CancelText: "Cancel",
+            Destructive: true,
             Icon: "Icon.SignOut"));
         if (!confirmed)
         {
