@@ -154,6 +154,47 @@ public sealed class LicensingTests : IDisposable
         Assert.Single(toasts.Shown);
     }
 
+    [Fact]
+    public async Task ProductsPageShowsEachProductsLicenseStateAndOpensIt()
+    {
+        var catalogFails = false;
+        await SignInAsync(line => line switch
+        {
+            _ when line.StartsWith("GET v1/me/products") => catalogFails ? (500, TestData.Error("INTERNAL", "Down for now.")) : (200, """
+                {"products":[{"slug":"aurora","name":"Aurora","status":"AVAILABLE","latestVersion":"1.2","plans":[]},
+                             {"slug":"borealis","name":"Borealis","status":"MAINTENANCE","latestVersion":"0.9","plans":[]}]}
+                """),
+            _ when line.StartsWith("GET v1/me/licenses") => (200, $$"""{"licenses":[{{TestData.License()}}]}"""),
+            _ => (200, "{}"),
+        });
+        var nav = new Navigator();
+        var products = new ProductsViewModel(new AuthServerCatalogService(_api), _licenses, new Toasts(), TimeProvider.System, nav);
+        await products.LoadCommand.ExecuteAsync(null);
+
+        Assert.Equal([("Aurora", EntitlementState.Active), ("Borealis", EntitlementState.Locked)], products.Cards.Select(c => (c.Name, c.State)));
+        products.OpenCommand.Execute(products.Cards[1]);
+        Assert.Equal("borealis", nav.Opened?.Slug);
+
+        catalogFails = true;
+        var failed = new ProductsViewModel(new AuthServerCatalogService(_api), _licenses, new Toasts(), TimeProvider.System, nav);
+        await failed.LoadCommand.ExecuteAsync(null);
+        Assert.Equal("Down for now.", failed.LoadError);
+        Assert.False(failed.IsEmpty);
+    }
+
+    private sealed class Navigator : INavigator
+    {
+        public Product? Opened { get; private set; }
+
+        public void OpenProduct(Product product) => Opened = product;
+
+        public void ShowSection(Section section) { }
+
+        public void Back() { }
+
+        public Task SignOutAsync() => Task.CompletedTask;
+    }
+
     public void Dispose()
     {
         _api.Dispose();
