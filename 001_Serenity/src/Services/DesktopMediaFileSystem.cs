@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using TagLib;
+using File = System.IO.File;
 
 namespace Serenity.Services
 {

@@ -40,12 +40,12 @@ namespace Serenity.Utilities
                     PipeDirection.InOut);
 
                 client.Connect(2000);
-                client.ReadMode = PipeTransmissionMode.Message;
 
                 var payload = Encoding.UTF8.GetBytes(string.Join("|", args) + "\n");
                 client.Write(payload, 0, payload.Length);
                 client.Flush();
-                client.WaitForPipeDrain();
+                if (OperatingSystem.IsWindows())
+                    client.WaitForPipeDrain();
 
                 using var ms = new System.IO.MemoryStream();
                 var buf = new byte[4096];
@@ -55,7 +55,7 @@ namespace Serenity.Utilities
                     read = client.Read(buf, 0, buf.Length);
                     if (read <= 0) break;
                     ms.Write(buf, 0, read);
-                } while (!client.IsMessageComplete);
+                } while (read > 0);
 
                 return Encoding.UTF8.GetString(ms.ToArray());
             }
@@ -77,7 +77,7 @@ namespace Serenity.Utilities
                         pipeName,
                         PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances,
-                        PipeTransmissionMode.Message,
+                        PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous);
 
                     try
@@ -92,7 +92,7 @@ namespace Serenity.Utilities
                             read = await server.ReadAsync(buffer.AsMemory(0, buffer.Length), cancellationToken);
                             if (read <= 0) break;
                             ms.Write(buffer, 0, read);
-                        } while (!server.IsMessageComplete);
+                        } while (buffer[read - 1] != (byte)'\n');
 
                         var incomingRaw = Encoding.UTF8.GetString(ms.ToArray());
                         var incomingClean = incomingRaw.TrimEnd('\n');
@@ -107,7 +107,8 @@ namespace Serenity.Utilities
                         var respBytes = Encoding.UTF8.GetBytes(response ?? string.Empty);
                         await server.WriteAsync(respBytes.AsMemory(0, respBytes.Length), cancellationToken);
                         await server.FlushAsync(cancellationToken);
-                        server.WaitForPipeDrain();
+                        if (OperatingSystem.IsWindows())
+                            server.WaitForPipeDrain();
                     }
                     finally
                     {
@@ -122,6 +123,8 @@ namespace Serenity.Utilities
                 {
                     if (cancellationToken.IsCancellationRequested)
                         break;
+                    // Waits before listening again, so a lasting fault does not spin the loop.
+                    await Task.Delay(1000);
                 }
             }
         }

@@ -224,7 +224,7 @@ namespace Serenity.Views
             var assembly = Assembly.GetExecutingAssembly();
             string aboutText = $"Serenity v{assembly.GetName().Version}\nby Fenvenia\n\nThe Serenity audio player is a tribute to quietbrook, with love.";
 
-            _dialogService.ShowMessage(aboutText, Properties.Resources.AppName, DialogButtons.OK, DialogIcon.Information);
+            _dialogService.ShowMessage(aboutText, Properties.Resources.AppName, DialogButtons.Ok, DialogIcon.Information);
         }
 
         private void CheckUpdates_Click(object sender, RoutedEventArgs e)
