@@ -90,7 +90,7 @@ public class LastFM
     {
         var parameters = new Dictionary<string, string>
         {
-            ["artist"] = audio.TrackArtist,
+            ["artist"] = audio.TrackArtist.Trim(),
             ["track"] = string.IsNullOrWhiteSpace(audio.TrackName) ? Path.GetFileNameWithoutExtension(audio.Filename) : audio.TrackName,
             ["sk"] = sessionKey ?? string.Empty
         };

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Serenity.Properties;
@@ -10,13 +11,15 @@ namespace Serenity.ViewModels;
 /// <summary>
 /// View model for the application settings.
 /// </summary>
-public class SettingsViewModel
+public class SettingsViewModel : INotifyPropertyChanged
 {
     private readonly ISettingsService settingsService;
     private readonly IDialogService dialogService;
     private readonly ILastFmAuthService lastFmAuthService;
     private readonly IFileAssociationService fileAssociationService;
     private readonly IDiscordService discordService;
+
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
     /// Command that signs into Last.fm.
@@ -163,6 +166,7 @@ public class SettingsViewModel
 
     private void RefreshCommands()
     {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LastFMUser)));
         (SignInCommand as RelayCommand)?.RaiseCanExecuteChanged();
         (SignOutCommand as RelayCommand)?.RaiseCanExecuteChanged();
     }
