@@ -41,6 +41,7 @@ public class FileAssociationService : IFileAssociationService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
+            // Not allowed to write the entries: the settings view shows no confirmation and nothing else changes.
         }
         return false;
     }
