@@ -70,7 +70,8 @@ public class App : Application
             {
                 // A later launch shows no window: it prints the first instance's reply, if any,
                 // then exits.
-                string response = SingleInstanceEnforcer.PassCommandLine(args ?? Array.Empty<string>());
+                // Paths are made absolute here: the first instance runs in another working folder.
+                string response = SingleInstanceEnforcer.PassCommandLine(Array.ConvertAll(args ?? Array.Empty<string>(), arg => string.IsNullOrEmpty(arg) ? arg : Path.GetFullPath(arg)));
                 if (!string.IsNullOrEmpty(response))
                 {
                     Console.WriteLine(response);
@@ -100,7 +101,7 @@ public class App : Application
 
     private void InitializeApplication()
     {
-        string appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Serenity.Properties.Resources.AppName);
+        string appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Serenity.Properties.Resources.AppName);
         Directory.CreateDirectory(appDataFolder);
         SettingsFile = new SettingsFile(Path.Combine(appDataFolder, "settings.ini"));
     }

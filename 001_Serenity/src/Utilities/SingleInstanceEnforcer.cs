@@ -20,7 +20,7 @@ namespace Serenity.Utilities
         {
             CommandLineHandler = commandLineHandler;
             var name = string.Format(MUTEX_NAME, ENV_SUFFIX);
-            _mutex = new Mutex(true, name, out var isFirst);
+            _mutex = new Mutex(true, name, new NamedWaitHandleOptions { CurrentUserOnly = true, CurrentSessionOnly = false }, out var isFirst);
             if (!isFirst)
                 return false;
 

@@ -44,7 +44,7 @@ public class LastFmAuthService : ILastFmAuthService
 
         // Save the session
         string sessionPath = Path.Combine(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.AppName),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Resources.AppName),
             lastFm.SessionName);
         lastFm.SaveSession(sessionPath);
 
@@ -55,7 +55,7 @@ public class LastFmAuthService : ILastFmAuthService
     public void SignOut(string username)
     {
         string sessionPath = Path.Combine(
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.AppName),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Resources.AppName),
             username);
         
         if (File.Exists(sessionPath))

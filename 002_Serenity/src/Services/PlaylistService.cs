@@ -116,6 +116,6 @@ public class PlaylistService : IPlaylistService
     /// The folder name comes from a localized resource lookup.
     /// </summary>
     private static string DefaultDataDirectory() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         Resources.AppName);
 }
