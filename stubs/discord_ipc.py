@@ -4,8 +4,8 @@ without Discord.
 
 Listens on the socket a rich-presence client looks for ($XDG_RUNTIME_DIR, $TMPDIR, $TMP, $TEMP
 or /tmp, then discord-ipc-0), answers the handshake with READY, answers each command, and prints
-each presence it is sent. Frames are a little-endian opcode and length, then JSON: 0 handshake,
-1 frame, 2 close, 3 ping, 4 pong. Standard library only.
+each presence it is sent, with its large image. Frames are a little-endian opcode and length,
+then JSON: 0 handshake, 1 frame, 2 close, 3 ping, 4 pong. Standard library only.
 
     python3 stubs/discord_ipc.py [--path SOCKET]
 """
@@ -47,7 +47,8 @@ def serve(conn):
                     activity = body.get("args", {}).get("activity")
                     if body.get("cmd") == "SET_ACTIVITY":
                         print("presence cleared" if not activity else
-                              f"presence: {activity.get('details', '')} | {activity.get('state', '')} | {activity.get('timestamps', {})}", flush=True)
+                              f"presence: {activity.get('details', '')} | {activity.get('state', '')} | {activity.get('timestamps', {})}"
+                              f" | large image {activity.get('assets', {}).get('large_image', '')}", flush=True)
                     send(conn, 1, {"cmd": body.get("cmd"), "evt": None, "nonce": body.get("nonce"), "data": activity})
                 elif opcode == 3:
                     send(conn, 4, body)

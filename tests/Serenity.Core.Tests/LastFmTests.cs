@@ -8,13 +8,13 @@ using Serenity.ViewModels;
 namespace Serenity.Core.Tests;
 
 /// <summary>
-/// Sign-in from the settings and scrobbling of started tracks, against a loopback server that
+/// Sign-in from the settings and scrobbling of tracks played long enough, against a loopback server that
 /// answers as the Last.fm API does.
 /// </summary>
 public class LastFmTests
 {
     [Fact]
-    public void SignInShowsTheUserScrobblesStartedTracksAndSignOutClearsIt() => Ui.Run(async () =>
+    public void SignInShowsTheUserScrobblesTracksPlayedLongEnoughAndSignOutClearsIt() => Ui.Run(async () =>
     {
         var calls = new ConcurrentQueue<string>();
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -58,13 +58,22 @@ public class LastFmTests
         string session = Path.Combine(h.Folder, "Serenity", "mira");
         Assert.Equal("k1", File.ReadAllText(session));
 
+        // A track skipped after 2 of its 31 seconds is not scrobbled; one played past its half is, once.
         var vm = h.Main();
-        await vm.AddDroppedFilesAsync([h.Wav("Band - Tune.wav")]);
+        await vm.AddDroppedFilesAsync([h.Wav("Band - Skipped.wav", 31), h.Wav("Band - Tune.wav", 31)]);
         vm.PlayCommand.Execute(null);
-        await Ui.Until(() => calls.Count == 4);
-        Assert.Contains("method=track.updateNowPlaying", calls.ElementAt(2));
-        Assert.Contains("artist=Band&track=Tune&sk=k1", calls.ElementAt(3));
-        Assert.Contains("method=track.scrobble", calls.ElementAt(3));
+        h.Player.Position = TimeSpan.FromSeconds(2);
+        await Ui.Until(() => vm.PlayerStatus.CurrentSongTime == h.Player.Position);
+        vm.NextCommand.Execute(null);
+        h.Player.Position = TimeSpan.FromSeconds(16);
+        await Ui.Until(() => calls.Count == 5);
+        h.Player.Position = TimeSpan.FromSeconds(20);
+        await Ui.Until(() => vm.PlayerStatus.CurrentSongTime == h.Player.Position);
+        Assert.Equal(5, calls.Count);
+        Assert.Contains("track=Skipped", calls.ElementAt(2));
+        Assert.Contains("method=track.updateNowPlaying", calls.ElementAt(3));
+        Assert.Contains("artist=Band&track=Tune&sk=k1", calls.ElementAt(4));
+        Assert.Contains("method=track.scrobble", calls.ElementAt(4));
 
         view.SignOutLastFm();
         Assert.Equal("", settings.LastFMUser);

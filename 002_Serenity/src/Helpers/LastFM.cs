@@ -21,6 +21,7 @@ public class LastFM
     private readonly string apiSecret;
     private string? token;
     private string? sessionKey;
+    private long startedAt;
 
     public LastFM()
     {
@@ -77,12 +78,17 @@ public class LastFM
         }
     }
 
-    public Task UpdateNowPlayingAsync(Audio audio) => CallAsync("track.updateNowPlaying", TrackParameters(audio), post: true);
+    /// <summary>Sent when a track starts; a later scrobble carries this time as the track's start.</summary>
+    public Task UpdateNowPlayingAsync(Audio audio)
+    {
+        startedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        return CallAsync("track.updateNowPlaying", TrackParameters(audio), post: true);
+    }
 
     public Task ScrobbleAsync(Audio audio)
     {
         var parameters = TrackParameters(audio);
-        parameters["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
+        parameters["timestamp"] = startedAt.ToString();
         return CallAsync("track.scrobble", parameters, post: true);
     }
 

@@ -149,7 +149,9 @@ public class DiscordService : IDiscordService
             return existingImageKey;
         }
 
-        var imageUrl = $"https://fenvenia.com/fenvenia/serenity/{computedHash}.png";
+        // SERENITY_DISCORD_IMAGES points the lookup at another server of <MD5>.png files.
+        var imageRoot = Environment.GetEnvironmentVariable("SERENITY_DISCORD_IMAGES") ?? "https://fenvenia.com/fenvenia/serenity";
+        var imageUrl = $"{imageRoot}/{computedHash}.png";
         var finalImageKey = await CheckImageExistsAsync(imageUrl) ? imageUrl : DefaultImageKey;
 
         if (imageCache.Count >= MaxCacheSize)
