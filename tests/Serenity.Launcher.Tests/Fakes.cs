@@ -31,7 +31,7 @@ public sealed class FakeServer : IDisposable
 
     public ConcurrentQueue<string> Log { get; } = new();
 
-    public Func<string, (int Status, string Body)> Answer { get; set; } = _ => (200, "{}");
+    public Func<string, (int Status, string Body)> Answer { get; set; } = _ => (403, "{}");
 
     public int Count(string prefix) => Log.Count(l => l.StartsWith(prefix));
 

@@ -6,11 +6,10 @@ namespace Serenity.Launcher.ViewModels;
 /// <summary>One product card on the Products page, with the user's license state for it.</summary>
 public sealed class ProductCardViewModel
 {
-    public ProductCardViewModel(Product product, License? license, EntitlementState state, DateTimeOffset now)
+    public ProductCardViewModel(Product product, License? license, DateTimeOffset now)
     {
         Product = product;
         License = license;
-        State = state;
         RemainingText = license?.Status == LicenseStatus.Active
             ? TimeText.Remaining(license.ExpiresAt, license.IsLifetime, now)
             : string.Empty;
@@ -19,8 +18,6 @@ public sealed class ProductCardViewModel
     public Product Product { get; }
 
     public License? License { get; }
-
-    public EntitlementState State { get; }
 
     public string Name => Product.Name;
 

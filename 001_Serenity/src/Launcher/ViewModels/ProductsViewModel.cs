@@ -55,7 +55,7 @@ public sealed partial class ProductsViewModel : ObservableObject
             foreach (var product in products)
             {
                 var license = Entitlements.BestFor(product.Slug, licenses);
-                Cards.Add(new ProductCardViewModel(product, license, Entitlements.StateOf(product, license), now));
+                Cards.Add(new ProductCardViewModel(product, license, now));
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
