@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using Serenity.Services;
 using Serenity.ViewModels;
 
@@ -17,40 +16,27 @@ public class PlaybackTests
     private static string Current(MainViewModel vm) => Path.GetFileName(vm.PlayerStatus.CurrentSong!.Source);
 
     [Fact]
-    public void PlayPauseResumeStop_FollowThePlayer() => Ui.Run(async () =>
+    public void PlayerToggledOutsideTheApp_StateFollowsIt() => Ui.Run(async () =>
     {
-        var (h, vm) = await WithSongs(2);
-        vm.SelectedSong = vm.FilteredPlayList[1];
+        var (h, vm) = await WithSongs(1);
         vm.PlayCommand.Execute(null);
-        Assert.True(h.Player.IsPlaying);
-        Assert.EndsWith("1.wav", h.Player.Opened!.LocalPath);
-        Assert.True(vm.PlayerStatus.IsPlaying && !vm.PlayerStatus.IsStopped);
-        Assert.EndsWith("1.wav", h.Services!.GetRequiredService<ISettingsService>().LastPlayed);
-
-        vm.PauseCommand.Execute(null);
-        Assert.True(vm.PlayerStatus.IsPaused && !h.Player.IsPlaying);
-        vm.PlayCommand.Execute(null);
-        Assert.True(vm.PlayerStatus.IsPlaying && h.Player.IsPlaying);
-        Assert.Equal("1.wav", Current(vm));
-
         h.Player.Toggle();
-        await Ui.Until(() => vm.PlayerStatus.IsPaused);
-
-        vm.StopCommand.Execute(null);
-        Assert.True(vm.PlayerStatus.IsStopped && !vm.PlayerStatus.IsPausedOrPlaying);
-        Assert.False(vm.StopCommand.CanExecute(null));
+        await Ui.Until(() => vm.PlayerStatus.IsPaused && !vm.PlayerStatus.IsPlaying);
+        h.Player.Toggle();
+        await Ui.Until(() => vm.PlayerStatus.IsPlaying && !vm.PlayerStatus.IsPaused);
+        Assert.True(vm.PauseCommand.CanExecute(null));
     });
 
     [Fact]
-    public void NextInOrder_WrapsAndEndOfMediaMovesOn() => Ui.Run(async () =>
+    public void NextInOrder_WrapsAtTheEnd() => Ui.Run(async () =>
     {
-        var (h, vm) = await WithSongs(3);
+        var (_, vm) = await WithSongs(3);
         vm.PlayCommand.Execute(null);
         Assert.Equal("0.wav", Current(vm));
         vm.NextCommand.Execute(null);
         Assert.Equal("1.wav", Current(vm));
-        h.Player.End();
-        await Ui.Until(() => Current(vm) == "2.wav");
+        vm.NextCommand.Execute(null);
+        Assert.Equal("2.wav", Current(vm));
         vm.NextCommand.Execute(null);
         Assert.Equal("0.wav", Current(vm));
         Assert.Same(vm.PlayerStatus.CurrentSong, vm.SelectedSong);

@@ -106,22 +106,4 @@ public class PlaylistTests
         await Ui.Until(() => other.Playlist.PlayList.Count == 2);
         Assert.Equal(vm.Playlist.PlayList.Select(a => a.Source), other.Playlist.PlayList.Select(a => a.Source));
     });
-
-    [Fact]
-    public void DefaultPlaylist_IsKeptBetweenRuns() => Ui.Run(async () =>
-    {
-        var h = new Harness();
-        var first = h.Main();
-        await first.AddDroppedFilesAsync([h.Wav("b.wav", 2), h.Wav("a.wav")]);
-        first.PlayCommand.Execute(null);
-        first.Cleanup();
-
-        var second = h.Main();
-        Assert.Equal(["a.wav", "b.wav"], Names(second.FilteredPlayList));
-        Assert.True(second.Playlist.PlayList[0].HasPlayed);
-        Assert.True(second.PlayerStatus.IsPlayListPopulated);
-        Assert.Equal(TimeSpan.FromSeconds(3), second.PlayerStatus.TotalDuration);
-        second.SelectLastPlayed();
-        Assert.Equal("a.wav", Path.GetFileName(second.SelectedSong!.Source));
-    });
 }

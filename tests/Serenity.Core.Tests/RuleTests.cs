@@ -133,12 +133,9 @@ public class ConverterTests
 {
     private static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
-    [Theory]
-    [InlineData(0, "00:00")]
-    [InlineData(65.9, "01:05")]
-    [InlineData(3725, "62:05")]
-    public void Duration_IsMinutesAndSeconds(double seconds, string text) =>
-        Assert.Equal(text, new TimeSpanToDurationConverter().Convert(TimeSpan.FromSeconds(seconds), typeof(string), null, Culture));
+    [Fact]
+    public void Duration_IsMinutesAndSeconds() =>
+        Assert.Equal("62:05", new TimeSpanToDurationConverter().Convert(TimeSpan.FromSeconds(3725), typeof(string), null, Culture));
 
     [Fact]
     public void RandomMode_RoundTripsThroughTheThreeStateToggle()

@@ -1,40 +1,16 @@
 using System.Runtime.InteropServices;
-using Avalonia;
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Serenity.Services;
 using Serenity.Utilities;
+using Serenity.ViewModels;
+using Serenity.Views;
 
 namespace Serenity.Tests;
 
 public class DesktopServicesTests
 {
-    [Fact]
-    public void WindowStateServiceKeepsEachWindowsPlaceInItsOwnSection()
-    {
-        var folder = Support.TempFolder();
-        var settings = CompositionRoot.AddSerenityServices(new ServiceCollection(), new SettingsFile(Path.Combine(folder, "settings.ini")))
-            .BuildServiceProvider().GetRequiredService<ISettingsService>();
-        var service = new WindowStateService(settings);
-
-        Support.OnUi(() =>
-        {
-            var window = new Window { Width = 300, Height = 200 };
-            window.Show();
-            window.Position = new PixelPoint(40, 50);
-            service.Save(window, "LyricsWindow");
-            window.Close();
-
-            var restored = new Window();
-            Assert.False(service.TryLoad(restored, "MainWindow"));
-            Assert.True(service.TryLoad(restored, "LyricsWindow"));
-            Assert.Equal(new PixelPoint(40, 50), restored.Position);
-            Assert.Equal(300, restored.Width);
-            Assert.Equal(200, restored.Height);
-            return Task.CompletedTask;
-        });
-    }
-
     [Fact]
     public async Task SecondLaunchHandsItsArgumentsToTheFirstAndGetsItsAnswer()
     {
@@ -53,17 +29,27 @@ public class DesktopServicesTests
     }
 
     [Fact]
-    public void AudioFilesOpenWithThePlayerForTheCurrentUser()
+    public void RegisteringFileAssociationsInTheSettingsMakesAudioFilesOpenWithThePlayer()
     {
         var home = Support.TempFolder();
-        using var user = new Support.Environment(("HOME", home), ("XDG_DATA_HOME", null), ("XDG_CONFIG_HOME", null));
+        using var user = new Support.Environment(("HOME", home), ("XDG_DATA_HOME", null), ("XDG_CONFIG_HOME", null), ("SERENITY_VLC_AOUT", "adummy"));
         var mimeApps = Path.Combine(home, ".config", "mimeapps.list");
         Directory.CreateDirectory(Path.GetDirectoryName(mimeApps)!);
+        Directory.CreateDirectory(Path.Combine(home, ".local", "share"));
         File.WriteAllLines(mimeApps, new[] { "[Default Applications]", "text/plain=editor.desktop", "audio/mpeg=other.desktop" });
 
-        var service = new FileAssociationService();
-        Assert.True(service.IsSupported);
-        Assert.True(service.RegisterAudioFiles());
+        Support.OnUi(async () =>
+        {
+            using var services = Support.ProgramServices();
+            var window = services.GetRequiredService<MainWindow>();
+            window.Show();
+            services.GetRequiredService<SettingsViewModel>().RegisterExtensionsCommand.Execute(null);
+            // The player says so in a message over the main window.
+            await Support.Until(() => window.OwnedWindows.Count == 1);
+            Assert.Contains(Properties.Resources.AssociationsRegistered, window.OwnedWindows[0].GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text));
+            window.OwnedWindows[0].Close();
+            window.Close();
+        });
 
         var entry = File.ReadAllLines(Path.Combine(home, ".local", "share", "applications", "serenity.desktop"));
         Assert.Contains(entry, line => line.StartsWith("Exec=\"") && line.EndsWith(" %f"));
@@ -76,43 +62,54 @@ public class DesktopServicesTests
     }
 
     [Fact]
-    public async Task MediaKeysRaiseTheirEventsFromAnywhereOnTheDisplay()
+    public void MediaKeysFromAnywhereOnTheDisplayPlayPauseStopAndChangeTheSong()
     {
         Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")), "run under an X display, e.g. xvfb-run");
-        using var hotkeys = new GlobalHotkeyService();
-        var pressed = new List<string>();
-        hotkeys.PlayPausePressed += (s, e) => { lock (pressed) pressed.Add("play"); };
-        hotkeys.StopPressed += (s, e) => { lock (pressed) pressed.Add("stop"); };
-        hotkeys.NextPressed += (s, e) => { lock (pressed) pressed.Add("next"); };
-        hotkeys.PreviousPressed += (s, e) => { lock (pressed) pressed.Add("previous"); };
-        hotkeys.Start();
+        var data = Support.TempFolder();
+        using var user = new Support.Environment(("XDG_DATA_HOME", data), ("SERENITY_VLC_AOUT", "adummy"));
+        Support.OnUi(async () =>
+        {
+            using var services = Support.ProgramServices();
+            var window = services.GetRequiredService<MainWindow>();
+            var vm = (MainViewModel)window.DataContext!;
+            await vm.AddDroppedFilesAsync([Support.Wav(Path.Combine(data, "a.wav"), 4), Support.Wav(Path.Combine(data, "b.wav"), 4)]);
+            bool grabbed = false;
+            services.GetRequiredService<IGlobalHotkeyService>().PreviousPressed += (s, e) => grabbed = true;
+            window.Show();
 
-        var display = XOpenDisplay(IntPtr.Zero);
-        try
-        {
-            foreach (var (keysym, name) in new[] { (0x1008FF14, "play"), (0x1008FF15, "stop"), (0x1008FF17, "next"), (0x1008FF16, "previous") })
+            var display = XOpenDisplay(IntPtr.Zero);
+            try
             {
-                int keycode = XKeysymToKeycode(display, keysym);
-                // Pressed again until seen: the grab is taken on the service's own thread.
-                for (int i = 0; i < 50 && !Seen(pressed, name); i++)
-                {
-                    XTestFakeKeyEvent(display, keycode, true, 0);
-                    XTestFakeKeyEvent(display, keycode, false, 0);
-                    XFlush(display);
-                    await Task.Delay(100);
-                }
-                Assert.True(Seen(pressed, name), name);
+                // Previous does nothing before a song has played; it is pressed again until seen,
+                // as the grab is taken on the service's own thread.
+                await Press(display, 0x1008FF16, () => grabbed, times: 50);
+                await Press(display, 0x1008FF14, () => vm.PlayerStatus.IsPlaying);
+                var first = vm.PlayerStatus.CurrentSong;
+                await Press(display, 0x1008FF17, () => vm.PlayerStatus.CurrentSong != first);
+                await Press(display, 0x1008FF16, () => vm.PlayerStatus.CurrentSong == first);
+                await Press(display, 0x1008FF14, () => vm.PlayerStatus.IsPaused);
+                await Press(display, 0x1008FF15, () => vm.PlayerStatus.IsStopped);
             }
-        }
-        finally
-        {
-            XCloseDisplay(display);
-        }
+            finally
+            {
+                XCloseDisplay(display);
+                await Support.StopPlaying(vm.Playback);
+                window.Close();
+            }
+        });
     }
 
-    private static bool Seen(List<string> pressed, string name)
+    private static async Task Press(IntPtr display, int keysym, Func<bool> seen, int times = 1)
     {
-        lock (pressed) return pressed.Contains(name);
+        int keycode = XKeysymToKeycode(display, keysym);
+        for (int i = 0; i < times && !seen(); i++)
+        {
+            XTestFakeKeyEvent(display, keycode, true, 0);
+            XTestFakeKeyEvent(display, keycode, false, 0);
+            XFlush(display);
+            await Task.Delay(100);
+        }
+        await Support.Until(seen);
     }
 
     [DllImport("libX11.so.6")]

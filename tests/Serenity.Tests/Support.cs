@@ -1,6 +1,9 @@
+using System.Reflection;
 using System.Text;
 using Avalonia;
 using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
+using Serenity.ViewModels;
 
 // The tests change environment variables (HOME, XDG_*) and share one X display: one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +23,31 @@ public static class Support
 
     /// <summary>Runs the body on the headless UI thread.</summary>
     public static void OnUi(Func<Task> body) => Session.Dispatch(async () => { await body(); return 0; }, default).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// The services as Program.Main and App.OnFrameworkInitializationCompleted compose them on the
+    /// desktop; <paramref name="replace"/> registers stand-ins after the program's own.
+    /// </summary>
+    public static ServiceProvider ProgramServices(Action<IServiceCollection>? replace = null)
+    {
+        const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        App.ConfigurePlatformServices = typeof(Program).GetMethod("RegisterPlatformServices", Hidden)!
+            .CreateDelegate<Action<IServiceCollection>>() + replace;
+        var app = (App)Application.Current!;
+        typeof(App).GetMethod("InitializeApplication", Hidden)!.Invoke(app, null);
+        typeof(App).GetMethod("ConfigureServices", Hidden)!.Invoke(app, null);
+        return (ServiceProvider)typeof(App).GetField("serviceProvider", Hidden)!.GetValue(app)!;
+    }
+
+    /// <summary>
+    /// Stops playback and lets the player's events, which the view model posts to the UI thread,
+    /// run before the window closes or the services go, which disposes the player they read.
+    /// </summary>
+    public static async Task StopPlaying(PlaybackViewModel playback)
+    {
+        playback.StopCommand.Execute(null);
+        await Task.Delay(200);
+    }
 
     public static async Task Until(Func<bool> condition, int milliseconds = 5000)
     {
