@@ -6,12 +6,15 @@ namespace Serenity.Services;
 /// <summary>
 /// Plays audio through libvlc (LibVLCSharp). On Linux the system's libvlc.so.5 is used. The
 /// environment variable SERENITY_VLC_AOUT picks the audio output module, e.g. "adummy" on a
-/// machine with no sound card. Events are raised on libvlc's threads.
+/// machine with no sound card. Events are raised on libvlc's threads. The track's title, artist
+/// and cover, and the play state, go to the desktop's media controls through MPRIS on the D-Bus
+/// session bus (<see cref="MprisMediaPlayer"/>).
 /// </summary>
 public sealed class VlcAudioPlayer : IAudioPlayer
 {
     private readonly LibVLC _libVlc;
     private readonly MediaPlayer _player;
+    private readonly MprisMediaPlayer _mpris;
     private bool _disposed;
 
     public event EventHandler? MediaEnded;
@@ -43,6 +46,11 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         _player.Playing += (s, e) => IsPlayingChanged?.Invoke(this, EventArgs.Empty);
         _player.Paused += (s, e) => IsPlayingChanged?.Invoke(this, EventArgs.Empty);
         _player.Stopped += (s, e) => IsPlayingChanged?.Invoke(this, EventArgs.Empty);
+        _mpris = new MprisMediaPlayer(this);
+        _player.EndReached += (s, e) => _mpris.SetStatus("Stopped");
+        _player.Playing += (s, e) => _mpris.SetStatus("Playing");
+        _player.Paused += (s, e) => _mpris.SetStatus("Paused");
+        _player.Stopped += (s, e) => _mpris.SetStatus("Stopped");
     }
 
     public bool IsPlaying => _player.IsPlaying;
@@ -60,6 +68,7 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         // The player keeps its own reference to the media.
         using var media = new Media(_libVlc, source);
         _player.Media = media;
+        _mpris.SetTrack(title, artist, art);
     }
 
     public void Play() => _player.Play();
@@ -76,6 +85,7 @@ public sealed class VlcAudioPlayer : IAudioPlayer
             return;
         }
         _disposed = true;
+        _mpris.Dispose();
         _player.Dispose();
         _libVlc.Dispose();
     }

@@ -16,7 +16,9 @@ public interface IAudioPlayer : IDisposable
     TimeSpan Duration { get; }
 
     /// <summary>
-    /// Loads a track; title, artist and art are handed on to the system media controls.
+    /// Loads a track; title, artist and art (the embedded cover's bytes, or null) are handed on to
+    /// the system media controls: on Linux the MPRIS media player the desktop player publishes on
+    /// the D-Bus session bus. Windows' media controls are not joined.
     /// </summary>
     void Open(Uri source, string title, string artist, byte[]? art);
 
