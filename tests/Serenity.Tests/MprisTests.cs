@@ -24,7 +24,9 @@ public class MprisTests
             tags.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(new TagLib.ByteVector(cover)) };
             tags.Save();
         }
-        using var bus = Process.Start(new ProcessStartInfo("dbus-daemon", "--session --nofork --print-address") { RedirectStandardOutput = true })!;
+        // A private session bus, which dbus-run-session ends when cat sees this process's end of its input.
+        using var bus = Process.Start(new ProcessStartInfo("dbus-run-session", new[] { "--", "sh", "-c", "echo $DBUS_SESSION_BUS_ADDRESS; cat" })
+            { RedirectStandardInput = true, RedirectStandardOutput = true })!;
         var address = bus.StandardOutput.ReadLine()!;
         try
         {
@@ -54,11 +56,12 @@ public class MprisTests
         }
         finally
         {
-            bus.Kill();
+            bus.StandardInput.Close();
+            bus.WaitForExit();
         }
     }
 
-    /// <summary>A Player property's value (Get), or a Player method; null while the player has not taken its name.</summary>
+    /// <summary>A Player property's value (Get; null while the player has not taken its name), or a Player method.</summary>
     private static VariantValue? Call(DBusConnection client, string method, string? property = null)
     {
         using var writer = client.GetMessageWriter();
@@ -74,7 +77,7 @@ public class MprisTests
             return client.CallMethodAsync(writer.CreateMessage(), (message, state) =>
                 property == null ? default : message.GetBodyReader().ReadVariantValue()).Result;
         }
-        catch (AggregateException e) when (e.InnerException is DBusErrorReplyException)
+        catch (AggregateException e) when (property != null && e.InnerException is DBusErrorReplyException)
         {
             return null;
         }

@@ -17,6 +17,9 @@ internal sealed class MprisMediaPlayer : IPathMethodHandler, IDisposable
 
     private readonly IAudioPlayer _player;
     private DBusConnection? _connection;
+    // Held while the player is read or driven, so that none of it runs once Dispose has begun:
+    // libvlc's player is disposed after this object.
+    private readonly object _gate = new();
     private bool _disposed;
     private int _track;
     private string _title = "";
@@ -135,10 +138,17 @@ internal sealed class MprisMediaPlayer : IPathMethodHandler, IDisposable
 
     private void SendChanged(params string[] names)
     {
-        if (_connection is not { } connection)
+        lock (_gate)
         {
-            return;
+            if (!_disposed && _connection is { } connection)
+            {
+                SendChanged(connection, names);
+            }
         }
+    }
+
+    private void SendChanged(DBusConnection connection, string[] names)
+    {
         var properties = Properties(PlayerInterface)!;
         using var writer = connection.GetMessageWriter();
         writer.WriteSignalHeader(null, Path, PropertiesInterface, "PropertiesChanged", "sa{sv}as");
@@ -149,6 +159,18 @@ internal sealed class MprisMediaPlayer : IPathMethodHandler, IDisposable
     }
 
     public ValueTask HandleMethodAsync(MethodContext context)
+    {
+        lock (_gate)
+        {
+            if (!_disposed)
+            {
+                Handle(context);
+            }
+        }
+        return default;
+    }
+
+    private void Handle(MethodContext context)
     {
         var request = context.Request;
         switch (request.InterfaceAsString, request.MemberAsString)
@@ -201,13 +223,19 @@ internal sealed class MprisMediaPlayer : IPathMethodHandler, IDisposable
                 context.ReplyUnknownMethodError();
                 break;
         }
-        // A method without a reply of its own gets an empty one when the context is disposed.
-        return default;
+        if (!context.ReplySent && !context.NoReplyExpected)
+        {
+            using var writer = context.CreateReplyWriter(null);
+            context.Reply(writer.CreateMessage());
+        }
     }
 
     public void Dispose()
     {
-        _disposed = true;
+        lock (_gate)
+        {
+            _disposed = true;
+        }
         _connection?.Dispose();
         if (_coverFolder != null)
         {
