@@ -42,7 +42,9 @@ internal sealed class MprisMediaPlayer : IPathMethodHandler, IDisposable
     {
         try
         {
-            if (DBusAddress.Session is not { } address)
+            // Read here, not through DBusAddress.Session, which keeps the first value it read.
+            var address = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
+            if (string.IsNullOrEmpty(address))
             {
                 return;
             }
