@@ -51,8 +51,9 @@ public class App : Application
             // Registers ArgumentsReceived to answer launches that start while this one runs.
             if (SingleInstanceEnforcer.IsFirst(ArgumentsReceived))
             {
-                // Only the first argument is used, as the path of a song to play.
-                string starterSong = args != null && args.Length >= 1 ? args[0] : null;
+                // Only the first argument is used, as the path of a song to play, made absolute as
+                // the media file system's sources are.
+                string starterSong = args != null && args.Length >= 1 && args[0] != "" ? Path.GetFullPath(args[0]) : null;
                 mainWindow = serviceProvider.GetRequiredService<MainWindow>();
 
                 if (!string.IsNullOrEmpty(starterSong))
