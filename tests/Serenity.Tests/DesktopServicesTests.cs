@@ -93,7 +93,6 @@ public class DesktopServicesTests
             finally
             {
                 XCloseDisplay(display);
-                await Support.StopPlaying(vm.Playback);
                 window.Close();
             }
         });

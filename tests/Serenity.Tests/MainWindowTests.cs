@@ -29,7 +29,6 @@ public class MainWindowTests
                 await vm.AddDroppedFilesAsync([second, Support.Wav(Path.Combine(data, "Artist - First.wav"), 4)]);
                 vm.SelectedSong = vm.FilteredPlayList[1];
                 vm.PlayCommand.Execute(null);
-                await Support.StopPlaying(vm.Playback);
                 window.Close();
             }
 
@@ -97,7 +96,6 @@ public class MainWindowTests
             Assert.Same(vm.PlayerStatus.Image, shown.GetVisualDescendants().OfType<Image>().Single().Source);
             Assert.Same(vm.PlayerStatus.CurrentSong.Image, vm.PlayerStatus.Image);
             shown.Close();
-            await Support.StopPlaying(vm.Playback);
             window.Close();
         });
     }

@@ -45,7 +45,6 @@ public class PlaybackTests
             playback.Seek(3);
             await Support.Until(() => player.Position >= TimeSpan.FromSeconds(3), 1500);
             await Support.Until(() => playback.PlayerStatus.CurrentSong != first && player.IsPlaying);
-            await Support.StopPlaying(playback);
         });
     }
 
@@ -69,7 +68,6 @@ public class PlaybackTests
 
             settings.DiscordEnabled = false;
             Assert.Null(presence.Shown);
-            await Support.StopPlaying(main.Playback);
         });
     }
 

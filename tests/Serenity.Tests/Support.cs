@@ -3,7 +3,6 @@ using System.Text;
 using Avalonia;
 using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
-using Serenity.ViewModels;
 
 // The tests change environment variables (HOME, XDG_*) and share one X display: one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,16 +36,6 @@ public static class Support
         typeof(App).GetMethod("InitializeApplication", Hidden)!.Invoke(app, null);
         typeof(App).GetMethod("ConfigureServices", Hidden)!.Invoke(app, null);
         return (ServiceProvider)typeof(App).GetField("serviceProvider", Hidden)!.GetValue(app)!;
-    }
-
-    /// <summary>
-    /// Stops playback and lets the player's events, which the view model posts to the UI thread,
-    /// run before the window closes or the services go, which disposes the player they read.
-    /// </summary>
-    public static async Task StopPlaying(PlaybackViewModel playback)
-    {
-        playback.StopCommand.Execute(null);
-        await Task.Delay(200);
     }
 
     public static async Task Until(Func<bool> condition, int milliseconds = 5000)

@@ -53,7 +53,8 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         _player.Stopped += (s, e) => _mpris.SetStatus("Stopped");
     }
 
-    public bool IsPlaying => _player.IsPlaying;
+    // Read by play-state events that the view model posts to the UI thread, which may run after Dispose.
+    public bool IsPlaying => !_disposed && _player.IsPlaying;
 
     public TimeSpan Position
     {
