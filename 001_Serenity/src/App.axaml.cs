@@ -47,13 +47,14 @@ public class App : Application
             InitializeApplication();
             ConfigureServices();
 
-            string[] args = desktop.Args;
+            // Paths are made absolute: the media file system's sources are, and a running first
+            // instance has another working folder.
+            string[] args = Array.ConvertAll(desktop.Args ?? Array.Empty<string>(), arg => arg == "" ? arg : Path.GetFullPath(arg));
             // Registers ArgumentsReceived to answer launches that start while this one runs.
             if (SingleInstanceEnforcer.IsFirst(ArgumentsReceived))
             {
-                // Only the first argument is used, as the path of a song to play, made absolute as
-                // the media file system's sources are.
-                string starterSong = args != null && args.Length >= 1 && args[0] != "" ? Path.GetFullPath(args[0]) : null;
+                // Only the first argument is used, as the path of a song to play.
+                string starterSong = args != null && args.Length >= 1 ? args[0] : null;
                 mainWindow = serviceProvider.GetRequiredService<MainWindow>();
 
                 if (!string.IsNullOrEmpty(starterSong))
@@ -71,8 +72,7 @@ public class App : Application
             {
                 // A later launch shows no window: it prints the first instance's reply, if any,
                 // then exits.
-                // Paths are made absolute here: the first instance runs in another working folder.
-                string response = SingleInstanceEnforcer.PassCommandLine(Array.ConvertAll(args ?? Array.Empty<string>(), arg => string.IsNullOrEmpty(arg) ? arg : Path.GetFullPath(arg)));
+                string response = SingleInstanceEnforcer.PassCommandLine(args ?? Array.Empty<string>());
                 if (!string.IsNullOrEmpty(response))
                 {
                     Console.WriteLine(response);
