@@ -20,22 +20,25 @@ public class MainWindowTests
         var data = Support.TempFolder();
         using var user = new Support.Environment(("XDG_DATA_HOME", data), ("SERENITY_VLC_AOUT", "adummy"));
         var second = Support.Wav(Path.Combine(data, "Artist - Second.wav"), 4);
+        // A song of the same name in another folder: the playlist shows the two in the order they came.
+        var sameName = Support.Wav(Path.Combine(Directory.CreateDirectory(Path.Combine(data, "b")).FullName, "Artist - First.wav"), 4);
+        var first = Support.Wav(Path.Combine(data, "Artist - First.wav"), 4);
 
         Support.OnUi(async () =>
         {
             using (var services = Support.ProgramServices())
             {
                 var (window, vm) = Open(services);
-                await vm.AddDroppedFilesAsync([second, Support.Wav(Path.Combine(data, "Artist - First.wav"), 4)]);
-                vm.SelectedSong = vm.FilteredPlayList[1];
+                await vm.AddDroppedFilesAsync([second, sameName, first]);
+                vm.SelectedSong = vm.FilteredPlayList[2];
                 vm.PlayCommand.Execute(null);
                 window.Close();
             }
 
             using var again = Support.ProgramServices();
-            var (restored, _) = Open(again);
+            var (restored, reloaded) = Open(again);
             await Support.Until(() => Titles(restored).Contains("Artist - Second"));
-            Assert.Contains("Artist - First", Titles(restored));
+            Assert.Equal([sameName, first, second], reloaded.FilteredPlayList.Select(audio => audio.Source));
             var selected = restored.FindControl<TableView>("PlaylistTable")!.SelectedItem as Audio;
             Assert.Equal(second, selected?.Source);
             Assert.True(selected!.HasPlayed);

@@ -43,11 +43,11 @@ public class PlaylistService : IPlaylistService
         var directory = Path.GetDirectoryName(path)!;
         Directory.CreateDirectory(directory);
 
-        // Order by source so the file is deterministic, then fall back to an
-        // empty array if the caller has nothing to save.
+        // Keep the playlist's order, then fall back to an empty array if the caller has
+        // nothing to save.
         var tracks = playlist is null
             ? Array.Empty<Audio>()
-            : playlist.Where(audio => audio.IsValid).OrderBy(audio => audio.Source).ToArray();
+            : playlist.Where(audio => audio.IsValid).ToArray();
 
         // FileMode.Create truncates any existing file.
         using var stream = File.Open(path, FileMode.Create, FileAccess.Write);
