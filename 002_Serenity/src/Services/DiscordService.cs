@@ -41,7 +41,7 @@ public class DiscordService : IDiscordService
     private readonly Dictionary<string, string> filenameToHashCache = new();
     private readonly LinkedList<string> filenameCacheOrder = new();
 
-    // Injects an HttpClient so the network can be stubbed out.
+    // Injects an HttpClient so the network can be stubbed out; Dispose disposes it.
     internal DiscordService(IRichPresenceClient client, HttpClient httpClient)
     {
         _client = client;
@@ -113,6 +113,7 @@ public class DiscordService : IDiscordService
     public void Dispose()
     {
         _client.Dispose();
+        httpClient.Dispose();
     }
 
     /// <summary>
@@ -134,7 +135,9 @@ public class DiscordService : IDiscordService
         var imageData = currentSong.RawImageData;
         var computedHash = ComputeImageHash(imageData);
 
-        if (filenameToHashCache.Count >= MaxCacheSize)
+        // A filename already cached (its hash evicted from the image cache) keeps its place.
+        var isNewFilename = !filenameToHashCache.ContainsKey(currentSong.Filename);
+        if (isNewFilename && filenameToHashCache.Count >= MaxCacheSize)
         {
             var oldestKey = filenameCacheOrder.First!.Value;
             filenameCacheOrder.RemoveFirst();
@@ -142,7 +145,10 @@ public class DiscordService : IDiscordService
         }
 
         filenameToHashCache[currentSong.Filename] = computedHash;
-        filenameCacheOrder.AddLast(currentSong.Filename);
+        if (isNewFilename)
+        {
+            filenameCacheOrder.AddLast(currentSong.Filename);
+        }
 
         if (imageCache.TryGetValue(computedHash, out var existingImageKey))
         {
@@ -186,7 +192,7 @@ public class DiscordService : IDiscordService
         {
             using var request = new HttpRequestMessage(HttpMethod.Head, imageUrl);
             
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
 
             return response.IsSuccessStatusCode;
         }

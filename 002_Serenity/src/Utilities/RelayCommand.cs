@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Input;
 
@@ -74,9 +75,10 @@ public class RelayCommand : ICommand
                 await this.executeAsync();
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Intentionally swallowed to preserve existing UI behaviour.
+            // The UI goes on; the failure goes to the trace log, where Program sends Avalonia's.
+            Trace.TraceError($"Command failed: {ex}");
         }
     }
 
