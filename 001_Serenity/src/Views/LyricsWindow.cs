@@ -37,7 +37,7 @@ public partial class LyricsWindow : Window
         // Clicking a synced line seeks to it. Routed (not per-item PointerPressed)
         // because the ListBox marks container pointer events handled.
         LyricsList.AddHandler(InputElement.PointerPressedEvent, OnLyricPressed,
-            RoutingStrategies.Tunnel | RoutingStrategies.Bubble, handledEventsToo: true);
+            RoutingStrategies.Bubble, handledEventsToo: true);
 
         // Restore the saved geometry now, but defer the move until the window is
         // actually open.

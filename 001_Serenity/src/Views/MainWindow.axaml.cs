@@ -392,8 +392,8 @@ namespace Serenity.Views
                 else
                 {
                     x = distLeft <= distRight
-                        ? bounds.X - girth + 1
-                        : bounds.Right - winWidth + girth - 1;
+                        ? bounds.X - girth
+                        : bounds.Right - winWidth + girth;
                     snap = true;
                 }
             }
@@ -433,8 +433,8 @@ namespace Serenity.Views
                 else
                 {
                     y = distTop <= distBottom
-                        ? bounds.Y - 1
-                        : bounds.Bottom - winHeight + girth - 1;
+                        ? bounds.Y
+                        : bounds.Bottom - winHeight + girth;
                     snap = true;
                 }
             }

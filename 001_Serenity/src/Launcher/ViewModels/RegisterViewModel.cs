@@ -115,7 +115,7 @@ public sealed partial class RegisterViewModel : ObservableObject
             return;
         }
 
-        var result = await auth.RegisterAsync(username, Email, Password, ct);
+        var result = await auth.RegisterAsync(username, Email.Trim(), Password, ct);
         if (result.Succeeded)
         {
             Password = ConfirmPassword = string.Empty;
