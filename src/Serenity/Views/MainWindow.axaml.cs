@@ -349,7 +349,7 @@ namespace Serenity.Views
         // Each axis of the dragged window snaps to its nearest screen edge —
         // left/right along the horizontal axis, top/bottom along the vertical
         // axis — so the window can land in any of the four corners. The work
-        // area already excludes the taskbar; the girth is half the difference
+        // area already excludes the taskbar; the frame border is half the difference
         // between the frame width and the client width.
 
         private void OnPositionChanged(object? sender, EventArgs e)
@@ -367,19 +367,19 @@ namespace Serenity.Views
 
             var bounds = screen.WorkingArea;
 
-            var s = screen.Scaling;
+            var scaling = screen.Scaling;
             var frameSize = FrameSize ?? Bounds.Size;
-            var winWidth = (int)Math.Round(frameSize.Width * s);
-            var winHeight = (int)Math.Round(frameSize.Height * s);
-            var girth = (int)Math.Round(Math.Max(0, frameSize.Width - Bounds.Width) * s / 2);
+            var winWidth = (int)Math.Round(frameSize.Width * scaling);
+            var winHeight = (int)Math.Round(frameSize.Height * scaling);
+            var frameBorder = (int)Math.Round(Math.Max(0, frameSize.Width - Bounds.Width) * scaling / 2);
             var pos = Position;
             var x = pos.X;
             var y = pos.Y;
             var snap = false;
 
             // Horizontal axis: left and right edges of the window's frame.
-            var distLeft = Math.Abs(bounds.X - (x + girth));
-            var distRight = Math.Abs(x + winWidth - girth - bounds.Right);
+            var distLeft = Math.Abs(bounds.X - (x + frameBorder));
+            var distRight = Math.Abs(x + winWidth - frameBorder - bounds.Right);
             var minX = Math.Min(distLeft, distRight);
 
             if (_snappedX)
@@ -392,8 +392,8 @@ namespace Serenity.Views
                 else
                 {
                     x = distLeft <= distRight
-                        ? bounds.X - girth
-                        : bounds.Right - winWidth + girth;
+                        ? bounds.X - frameBorder
+                        : bounds.Right - winWidth + frameBorder;
                     snap = true;
                 }
             }
@@ -407,20 +407,20 @@ namespace Serenity.Views
             }
             else if (distLeft < SnapThreshold)
             {
-                x = bounds.X - girth;
+                x = bounds.X - frameBorder;
                 _snappedX = true;
                 snap = true;
             }
             else if (distRight < SnapThreshold)
             {
-                x = bounds.Right - winWidth + girth;
+                x = bounds.Right - winWidth + frameBorder;
                 _snappedX = true;
                 snap = true;
             }
 
             // Vertical axis: top edge and bottom edge.
             var distTop = Math.Abs(bounds.Y - y);
-            var distBottom = Math.Abs(y + winHeight - girth - bounds.Bottom);
+            var distBottom = Math.Abs(y + winHeight - frameBorder - bounds.Bottom);
             var minY = Math.Min(distTop, distBottom);
 
             if (_snappedY)
@@ -434,7 +434,7 @@ namespace Serenity.Views
                 {
                     y = distTop <= distBottom
                         ? bounds.Y
-                        : bounds.Bottom - winHeight + girth;
+                        : bounds.Bottom - winHeight + frameBorder;
                     snap = true;
                 }
             }
@@ -453,7 +453,7 @@ namespace Serenity.Views
             }
             else if (distBottom < SnapThreshold)
             {
-                y = bounds.Bottom - winHeight + girth;
+                y = bounds.Bottom - winHeight + frameBorder;
                 _snappedY = true;
                 snap = true;
             }

@@ -8,7 +8,7 @@ using Serenity.Launcher.Services.Contracts;
 
 namespace Serenity.Launcher.ViewModels;
 
-/// <summary>Drives <see cref="LoginPage"/>: sign‑in, validation, forgot.</summary>
+/// <summary>Drives <see cref="Views.LoginView"/>: sign‑in, validation, forgot.</summary>
 public sealed partial class LoginViewModel : ObservableObject
 {
     private readonly IAuthService auth;

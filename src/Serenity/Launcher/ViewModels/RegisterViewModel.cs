@@ -11,7 +11,7 @@ using Serenity.Launcher.Services.Contracts;
 
 namespace Serenity.Launcher.ViewModels;
 
-/// <summary>Drives <see cref="RegisterPage"/>: create‑account validation and submit.</summary>
+/// <summary>Drives <see cref="Views.RegisterView"/>: create‑account validation and submit.</summary>
 public sealed partial class RegisterViewModel : ObservableObject
 {
     private static readonly Regex UsernamePattern = new("^[A-Za-z0-9_]{3,20}$", RegexOptions.Compiled);
