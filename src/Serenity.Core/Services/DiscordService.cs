@@ -132,8 +132,7 @@ public class DiscordService : IDiscordService
             return cachedUrl;
         }
 
-        var imageData = currentSong.RawImageData;
-        var computedHash = ComputeImageHash(imageData);
+        var computedHash = ComputeImageHash(currentSong.RawImageData);
 
         // A filename already cached (its hash evicted from the image cache) keeps its place.
         var isNewFilename = !filenameToHashCache.ContainsKey(currentSong.Filename);

@@ -39,9 +39,7 @@ public class PlaylistService : IPlaylistService
 
     public void WriteDefaultPlaylist(IList<Audio> playlist)
     {
-        var path = _defaultPlaylistPath;
-        var directory = Path.GetDirectoryName(path)!;
-        Directory.CreateDirectory(directory);
+        Directory.CreateDirectory(Path.GetDirectoryName(_defaultPlaylistPath)!);
 
         // Keep the playlist's order, then fall back to an empty array if the caller has
         // nothing to save.
@@ -50,7 +48,7 @@ public class PlaylistService : IPlaylistService
             : playlist.Where(audio => audio.IsValid).ToArray();
 
         // FileMode.Create truncates any existing file.
-        using var stream = File.Open(path, FileMode.Create, FileAccess.Write);
+        using var stream = File.Open(_defaultPlaylistPath, FileMode.Create, FileAccess.Write);
         using var writer = new BinaryWriter(stream);
 
         // Layout: int32 version, int32 count, then for each track a double of milliseconds, two
@@ -69,10 +67,9 @@ public class PlaylistService : IPlaylistService
 
     public List<Audio> LoadDefaultPlaylist()
     {
-        var path = _defaultPlaylistPath;
         var playlist = new List<Audio>();
 
-        if (!File.Exists(path))
+        if (!File.Exists(_defaultPlaylistPath))
         {
             return playlist;
         }
@@ -81,7 +78,7 @@ public class PlaylistService : IPlaylistService
         // already read.
         try
         {
-            using var stream = File.OpenRead(path);
+            using var stream = File.OpenRead(_defaultPlaylistPath);
             using var reader = new BinaryReader(stream);
 
             if (reader.ReadInt32() != FormatVersion)

@@ -232,8 +232,7 @@ namespace Serenity.Views
             if (File.Exists("Updater.exe"))
             {
                 var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
-                var updater = "Updater.exe";
-                Process.Start(updater, $"\"{assembly.GetName().Name}\" \"{assembly.GetName().Version}\" \"{Process.GetCurrentProcess().MainModule?.FileName}\"");
+                Process.Start("Updater.exe", $"\"{assembly.GetName().Name}\" \"{assembly.GetName().Version}\" \"{Process.GetCurrentProcess().MainModule?.FileName}\"");
             }
         }
 
@@ -372,9 +371,8 @@ namespace Serenity.Views
             var winWidth = (int)Math.Round(frameSize.Width * scaling);
             var winHeight = (int)Math.Round(frameSize.Height * scaling);
             var frameBorder = (int)Math.Round(Math.Max(0, frameSize.Width - Bounds.Width) * scaling / 2);
-            var pos = Position;
-            var x = pos.X;
-            var y = pos.Y;
+            var x = Position.X;
+            var y = Position.Y;
             var snap = false;
 
             // Horizontal axis: left and right edges of the window's frame.
