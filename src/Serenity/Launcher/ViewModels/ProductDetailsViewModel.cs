@@ -7,7 +7,7 @@ using Serenity.Launcher.Services.Contracts;
 namespace Serenity.Launcher.ViewModels;
 
 /// <summary>
-/// One product's page (Card to Page): its details, the user's license for it, and the
+/// One product's page: its details, the user's license for it, and the
 /// Play / Activate / Reset PC actions. Built from the product list the user picked it from, so
 /// it shows at once and loads its own license second.
 /// </summary>
