@@ -371,8 +371,9 @@ namespace Serenity.Views
             var winWidth = (int)Math.Round(frameSize.Width * scaling);
             var winHeight = (int)Math.Round(frameSize.Height * scaling);
             var frameBorder = (int)Math.Round(Math.Max(0, frameSize.Width - Bounds.Width) * scaling / 2);
-            var x = Position.X;
-            var y = Position.Y;
+            var pos = Position;
+            var x = pos.X;
+            var y = pos.Y;
             var snap = false;
 
             // Horizontal axis: left and right edges of the window's frame.
